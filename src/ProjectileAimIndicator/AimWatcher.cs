@@ -290,8 +290,12 @@ namespace ProjectileAimIndicator
             // Captured before the mod resizes anything, so release restores the game's own scale.
             _gameTargetScale = t.transform.localScale;
             _gameTargetMetres = VisibleWidth(t);
-            ModLog.Once($"game target {t.GetInstanceID()}",
-                $"{_kind}: the game's own landing target {t.name} taken, {_gameTargetMetres:F2} m wide at its own scale");
+            // A step of the diagnostic log: written only while the full-log setting is on.
+            if (ModLog.Full)
+            {
+                ModLog.Once($"game target {t.GetInstanceID()}",
+                    $"{_kind}: the game's own landing target {t.name} taken, {_gameTargetMetres:F2} m wide at its own scale");
+            }
         }
 
         /// <summary>Restores the game target's own scale when the mod lets go of
@@ -513,6 +517,55 @@ namespace ProjectileAimIndicator
                    && spawn == weapon._projectilePhysicalSpawnPoint
                 ? weapon.GetProjectileTransform()
                 : spawn;
+        }
+
+        /// <summary>A shot of the weapon whose indicator is shown: what the
+        /// indicator showed is kept until it lands, beside a replay of the
+        /// real shot with the game's own simulation, and the preview's
+        /// direction is compared with the real one.</summary>
+        internal void Fired(RangedWeapon weapon, Vector3 direction, float zeroAngle)
+        {
+            // Pointers, not wrappers, tell the same weapon. One shot a frame is compared.
+            if (!ModLog.Full || !_shown || (Object)_weapon == null
+                || weapon.Pointer != _weapon.Pointer || Time.frameCount == _shotFrame)
+            {
+                return;
+            }
+            _shotFrame = Time.frameCount;
+            _pendingWeapon = weapon.Pointer;
+            _pendingShown = _shownImpact;
+            _pendingShownHit = _hit;
+            _pendingKind = _kind;
+            _pendingTime = Time.unscaledTime;
+            var spawn = SpawnPoint(weapon);
+            var replay = spawn != null && RefreshBulletInfo(weapon)
+                ? weapon.SimulateTrajectory(spawn.position, direction)
+                : null;
+            _pendingReplayHit = replay != null && replay.surfaceImpactDetected;
+            if (_pendingReplayHit)
+            {
+                _pendingReplay = replay.resultingSurfaceImpactInfo.rayHit.point;
+            }
+            var off = BelneTro.SotfCommon.Launch.AngleDegrees(_shownDir.x, _shownDir.y, _shownDir.z,
+                direction.x, direction.y, direction.z);
+            ModLog.Trace($"{_kind}: shot {off:F2}° off the preview's direction"
+                + $"{(BelneTro.SotfCommon.Launch.PreviewMissed(off) ? ", the preview missed" : "")} "
+                + $"(path drawn {Time.unscaledTime - _lastDraw:F2} s before, zero angle {zeroAngle:F1}°)");
+        }
+
+        /// <summary>The pending shot's landing, against the impact the
+        /// indicator showed and the replay's; then nothing is pending.</summary>
+        internal void Landed(Ballistics.Weapon weapon, Vector3 point)
+        {
+            if (weapon?.Pointer != _pendingWeapon)
+            {
+                return;
+            }
+            _pendingWeapon = 0;
+            ModLog.Trace($"{_pendingKind}: shot landed "
+                + (_pendingShownHit ? $"{Vector3.Distance(point, _pendingShown):F2} m from the shown impact" : "where the indicator showed none")
+                + ", " + (_pendingReplayHit ? $"{Vector3.Distance(point, _pendingReplay):F2} m from the replay's" : "the replay showed none")
+                + $", after {Time.unscaledTime - _pendingTime:F2} s in flight");
         }
 
         /// <summary>Hands the simulation the weapon's current ammo properties

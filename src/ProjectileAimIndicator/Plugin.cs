@@ -66,6 +66,7 @@ public class Plugin : BasePlugin
         // Runs before any config, component or patch exists, so a wrong decision stops loading
         // with nothing half installed.
         Decision.SelfCheck();
+        Launch.SelfCheck();
         // False overrides every [Weapons] row, because IsChosen checks it first.
         Enabled = Config.Bind("General", "Enabled", true,
             "True = the weapons ticked in [Weapons] show the aim indicator, and the game's own landing " +
