@@ -526,8 +526,8 @@ namespace ProjectileAimIndicator
         internal void Fired(RangedWeapon weapon, Vector3 direction, float zeroAngle)
         {
             // Pointers, not wrappers, tell the same weapon. One shot a frame is compared.
-            if (!ModLog.Full || !_shown || (Object)_weapon == null
-                || weapon.Pointer != _weapon.Pointer || Time.frameCount == _shotFrame)
+            if (!ModLog.Full || !_shown || weapon.Pointer != _weapon.Pointer
+                || Time.frameCount == _shotFrame)
             {
                 return;
             }
