@@ -83,8 +83,8 @@ namespace Sons.Weapon
         public Transform GetProjectileTransform() => _projectileTransform;
         public Ammo GetAmmo() => _ammo;
 
-        /// <summary>The game's own preview (none without a spawn point), from the spawn point, aimed along the main camera when the fire is
-        /// redirected to the screen.</summary>
+        /// <summary>The game's own preview (none without a spawn point), from the spawn point, aimed along the
+        /// main camera when the fire is redirected to the screen.</summary>
         public BulletHandler.TrajectoryData SimulateTrajectory()
         {
             _simulatedBullet ??= new GameObject("SimulatedBullet");
