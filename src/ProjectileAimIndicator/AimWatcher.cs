@@ -87,8 +87,8 @@ namespace ProjectileAimIndicator
                 return;
             }
             var r = HeldWeapon();
-            // The cast to Object uses Unity's null check, so a destroyed weapon counts as none.
-            if ((Object)r != null && _gameOwn)
+            // Unity's null check counts a destroyed weapon as none.
+            if (r != null && _gameOwn)
             {
                 // the game draws its own landing target for this weapon: that
                 // target is taken over to be sized by the same rule the mod's
@@ -104,10 +104,10 @@ namespace ProjectileAimIndicator
 
             // With a weapon returned and _gameOwn false, HeldWeapon guarantees a controller, so
             // _controller is set here.
-            var fire = (Object)r != null && _controller._isCharging
+            var fire = r != null && _controller._isCharging
                 && _controller._attackState
                     == RangedWeaponController.AttackState.WindUp;
-            if ((Object)r == null
+            if (r == null
                 || !Logic.Decision.ShouldShow(_kind, _chosen, fire, _controller.IsAiming))
             {
                 Hide();
@@ -134,11 +134,11 @@ namespace ProjectileAimIndicator
                 return;
             }
             _shown = false;
-            if ((Object)_line != null)
+            if (_line != null)
             {
                 _line.gameObject.SetActive(false);
             }
-            if ((Object)_target != null)
+            if (_target != null)
             {
                 _target.SetActive(false);
             }
@@ -229,7 +229,7 @@ namespace ProjectileAimIndicator
                     ModLog.Trace("Held " + item.name + ": " + detail);
                 }
             }
-            if ((Object)_weapon != null && ((Object)_controller != null || _gameOwn))
+            if (_weapon != null && (_controller != null || _gameOwn))
             {
                 return _weapon;
             }
@@ -238,7 +238,6 @@ namespace ProjectileAimIndicator
 
         private static Logic.WeaponKind KindOf(RangedWeaponController c, GameObject held)
         {
-            Il2CppSystem.Object o = c;
             if (c == null)
             {
                 // no ranged controller: a severed limb is thrown, a spear is
@@ -250,16 +249,16 @@ namespace ProjectileAimIndicator
                     : itemIsSpear ? Logic.WeaponKind.Spear : Logic.WeaponKind.Other;
             }
             // The first match wins. Any ranged controller not listed here counts as a firearm.
-            return o.TryCast<BowWeaponController>() != null ? Logic.WeaponKind.Bow
-                : o.TryCast<CrossbowWeaponController>() != null ? Logic.WeaponKind.Crossbow
-                : o.TryCast<SlingshotWeaponController>() != null ? Logic.WeaponKind.Slingshot
-                : o.TryCast<FlareWeaponController>() != null ? Logic.WeaponKind.FlareGun
-                : o.TryCast<RopeGunController>() != null ? Logic.WeaponKind.RopeGun
-                : o.TryCast<StunGunWeaponController>() != null ? Logic.WeaponKind.StunGun
-                : o.TryCast<GrenadeWeaponController>() != null
-                    || o.TryCast<MolotovWeaponController>() != null
-                    || o.TryCast<TimeBombWeaponController>() != null
-                    || o.TryCast<SmallRockWeaponController>() != null
+            return c.TryCast<BowWeaponController>() != null ? Logic.WeaponKind.Bow
+                : c.TryCast<CrossbowWeaponController>() != null ? Logic.WeaponKind.Crossbow
+                : c.TryCast<SlingshotWeaponController>() != null ? Logic.WeaponKind.Slingshot
+                : c.TryCast<FlareWeaponController>() != null ? Logic.WeaponKind.FlareGun
+                : c.TryCast<RopeGunController>() != null ? Logic.WeaponKind.RopeGun
+                : c.TryCast<StunGunWeaponController>() != null ? Logic.WeaponKind.StunGun
+                : c.TryCast<GrenadeWeaponController>() != null
+                    || c.TryCast<MolotovWeaponController>() != null
+                    || c.TryCast<TimeBombWeaponController>() != null
+                    || c.TryCast<SmallRockWeaponController>() != null
                     ? Logic.WeaponKind.Thrown
                     : Logic.WeaponKind.Firearm;
         }
@@ -498,8 +497,7 @@ namespace ProjectileAimIndicator
                 dir = default;
                 return false;
             }
-            var from = LaunchStart.Now(weapon, spawn, out pos, out dir,
-                out var path);
+            var from = LaunchStart.Now(weapon, spawn, out pos, out dir, out _);
             if (ModLog.Changed(_heldId, "launch", (int)from))
             {
                 ModLog.Trace($"{_kind}: aim path starts from {from} (the game's launch rule)");
