@@ -86,9 +86,9 @@ namespace ProjectileAimIndicator
             {
                 return;
             }
-            var r = HeldWeapon();
+            var weapon = HeldWeapon();
             // Unity's null check counts a destroyed weapon as none.
-            if (r != null && _gameOwn)
+            if (weapon != null && _gameOwn)
             {
                 // the game draws its own landing target for this weapon: that
                 // target is taken over to be sized by the same rule the mod's
@@ -97,18 +97,18 @@ namespace ProjectileAimIndicator
                 // An unchosen weapon's game target is left at the game's own scale.
                 if (_chosen)
                 {
-                    TakeGameTarget(r);
+                    TakeGameTarget(weapon);
                 }
                 return;
             }
 
             // With a weapon returned and _gameOwn false, HeldWeapon guarantees a controller, so
             // _controller is set here.
-            var fire = r != null && _controller._isCharging
+            var midAttack = weapon != null && _controller._isCharging
                 && _controller._attackState
                     == RangedWeaponController.AttackState.WindUp;
-            if (r == null
-                || !Logic.Decision.ShouldShow(_kind, _chosen, fire, _controller.IsAiming))
+            if (weapon == null
+                || !Logic.Decision.ShouldShow(_kind, _chosen, midAttack, _controller.IsAiming))
             {
                 Hide();
                 return;
@@ -122,7 +122,7 @@ namespace ProjectileAimIndicator
             // Unscaled time keeps the throttle running whatever the time scale is.
             if (Time.unscaledTime >= _nextPath)
             {
-                DrawPath(r);
+                DrawPath(weapon);
             }
         }
 
