@@ -45,7 +45,7 @@ namespace BelneTro.SotfCommon
 
         /// <summary>The preview is off the real shot: past <see cref="MaxOffDegrees"/>.</summary>
         public static bool PreviewMissed(float offDegrees) =>
-            offDegrees > Launch.MaxOffDegrees;
+            offDegrees > MaxOffDegrees;
 
         /// <summary>
         /// The inputs need not be unit length; the result is in 0..180. Components are multiplied
@@ -54,8 +54,8 @@ namespace BelneTro.SotfCommon
         public static float AngleDegrees(float ax, float ay, float az,
             float bx, float by, float bz)
         {
-            var la = Math.Sqrt((double)(ax * ax + ay * ay + az * az));
-            var lb = Math.Sqrt((double)(bx * bx + by * by + bz * bz));
+            var la = Math.Sqrt(ax * ax + ay * ay + az * az);
+            var lb = Math.Sqrt(bx * bx + by * by + bz * bz);
             // A zero-length vector has no direction, so it counts as 0°, never as missed.
             if (la < 1e-9 || lb < 1e-9)
             {

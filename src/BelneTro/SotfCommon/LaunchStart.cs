@@ -19,7 +19,7 @@ namespace BelneTro.SotfCommon
         /// The other cases use the chosen transform.</summary>
         public static LaunchFrom Now(RangedWeapon weapon, Transform spawn,
             out Vector3 start, out Vector3 dir,
-            out Ballistics.BulletHandler.TrajectoryData gamePath)
+            out BulletHandler.TrajectoryData gamePath)
         {
             // The first argument compares the caller's spawn point with the laser's copy, not the
             // weapon's current one.
