@@ -580,8 +580,7 @@ namespace ProjectileAimIndicator
             weapon._simulatedBulletInfo = info;
             if (weapon._simulatedBullet == null)
             {
-                weapon.SimulateTrajectory();  // makes the game's own
-                                              // simulated bullet
+                weapon.SimulateTrajectory(); // makes the game's own simulated bullet
             }
             return true;
         }

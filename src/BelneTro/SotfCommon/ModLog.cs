@@ -12,7 +12,7 @@ namespace BelneTro.SotfCommon
         private static ManualLogSource _log;
         private static ConfigEntry<bool> _full;
 
-        // called first from the plugin's Awake: the log source, and the
+        // called first from the plugin's Load: the log source, and the
         // setting that turns the detailed lines on (read at every use, so a
         // change needs no restart)
         internal static void Init(ManualLogSource log, ConfigEntry<bool> full)

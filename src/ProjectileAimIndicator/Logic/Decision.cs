@@ -13,7 +13,7 @@ public enum WeaponKind
 
 /// <summary>
 /// Pure decisions, checked at load: defaults, view rules, screen-relative size (2 % share,
-/// 1 m cap). Game probing in Plugin.cs.
+/// 1 m cap). Game probing in AimWatcher.cs.
 /// </summary>
 public static class Decision
 {
