@@ -161,16 +161,15 @@ public class JobTests
         s.Scene.Aim(true);
         Engine.Frame();
         Assert.True(s.Shown);
-        s.Set("Weapons", "Slingshot", false);
-        Engine.Frame();
-        Assert.False(s.Shown);
-        s.Set("Weapons", "Slingshot", true);
-        Engine.Frame();
-        Assert.True(s.Shown);
-        s.Set("General", "Enabled", false);
-        Engine.Frame();
-        Assert.False(s.Shown);
-        s.Set("General", "Enabled", true);
+        foreach (var (section, key) in new[] { ("Weapons", "Slingshot"), ("General", "Enabled") })
+        {
+            s.Set(section, key, false);
+            Engine.Frame();
+            Assert.False(s.Shown);
+            s.Set(section, key, true);
+            Engine.Frame();
+            Assert.True(s.Shown);
+        }
 
         s.Set("Marker", "MaxMetres", 0.2f);
         Engine.Frame();
